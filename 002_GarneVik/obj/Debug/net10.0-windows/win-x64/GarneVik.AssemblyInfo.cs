@@ -13,10 +13,11 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GarneVik")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+75b5e4dae4d612194103bcfea037033b2e33fb00")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d13badc3752b62fdb7efa9eed89d9351b2ee194c")]
 [assembly: System.Reflection.AssemblyProductAttribute("GarneVik")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GarneVik")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("GarneVik.Tests")]
 [assembly: System.Runtime.Versioning.TargetPlatformAttribute("Windows7.0")]
 [assembly: System.Runtime.Versioning.SupportedOSPlatformAttribute("Windows7.0")]
 

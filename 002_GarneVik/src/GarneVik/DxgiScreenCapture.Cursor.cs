@@ -1,0 +1,58 @@
+/*
+ * Types and code both screen captures share: the pointer/caret state published to the sharing
+ * service and handed to the GPU encoder, the monitor description of MONITORS_LIST, and the CPU
+ * routine that blends the pointer shape into a BGRA frame (used by DrawCursorOnFrame of the DXGI
+ * and the GDI capture).
+ */
+namespace GarneVik;
+
+public sealed partial class DxgiScreenCapture
+{
+    /// <summary>
+    /// Pointer and caret at one moment. X/Y are the virtual-screen coordinates of the pointer's
+    /// hot spot; the shape (Width x Height, tightly packed BGRA with straight alpha) is drawn with
+    /// its top-left at (X - HotX, Y - HotY). ShapeVersion changes whenever the shape does.
+    /// The caret position is in virtual-screen coordinates too.
+    /// </summary>
+    public readonly record struct CursorState(bool Visible, int X, int Y, int HotX, int HotY, int Width, int Height,
+        uint ShapeVersion, byte[]? ShapeBgra, bool CaretVisible, int CaretX, int CaretY);
+
+    /// <summary>One monitor of the display configuration; Left/Top in virtual-screen coordinates.</summary>
+    public sealed record MonitorInfo(int Index, string Name, int Left, int Top, int Width, int Height, bool IsPrimary);
+
+    /// <summary>
+    /// Alpha-blends the visible pointer shape of <paramref name="cursor"/> into a BGRA frame whose
+    /// top-left pixel is at (<paramref name="originX"/>, <paramref name="originY"/>) of the virtual
+    /// screen; the parts outside the frame are clipped. Destination alpha is left as it is.
+    /// </summary>
+    internal static unsafe void DrawCursorBgra(IntPtr frame, int pitch, int frameWidth, int frameHeight, CursorState cursor, int originX, int originY)
+    {
+        var shape = cursor.ShapeBgra;
+        int w = cursor.Width, h = cursor.Height;
+        if (!cursor.Visible || shape == null || w <= 0 || h <= 0 || shape.Length < w * h * 4 || frame == IntPtr.Zero)
+            return;
+        // Top-left of the shape in frame pixels, then the visible part of the shape.
+        int x0 = cursor.X - cursor.HotX - originX, y0 = cursor.Y - cursor.HotY - originY;
+        int sx = Math.Max(0, -x0), sy = Math.Max(0, -y0);
+        int ex = Math.Min(w, frameWidth - x0), ey = Math.Min(h, frameHeight - y0);
+        byte* dst = (byte*)frame;
+        fixed (byte* src = shape)
+        {
+            for (int y = sy; y < ey; y++)
+            {
+                byte* s = src + (y * w + sx) * 4;
+                byte* d = dst + (long)(y0 + y) * pitch + (long)(x0 + sx) * 4;
+                for (int x = sx; x < ex; x++, s += 4, d += 4)
+                {
+                    int a = s[3];
+                    if (a == 0) continue;
+                    if (a == 255) { d[0] = s[0]; d[1] = s[1]; d[2] = s[2]; continue; }
+                    int ia = 255 - a;
+                    d[0] = (byte)((s[0] * a + d[0] * ia + 127) / 255);
+                    d[1] = (byte)((s[1] * a + d[1] * ia + 127) / 255);
+                    d[2] = (byte)((s[2] * a + d[2] * ia + 127) / 255);
+                }
+            }
+        }
+    }
+}

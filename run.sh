@@ -1,0 +1,39 @@
+#!/usr/bin/env bash
+# One entry point for both parts.
+#   ./run.sh setup    install Debian packages, the Wine prefix and the native vpxmd stand-in
+#   ./run.sh test     build both parts and run all tests (vpxmd natively, the sender under Wine + Xvfb)
+#   ./run.sh start    start the sharing-service stand-in and the sender under Wine + Xvfb
+#   ./run.sh example  run the vpxmd example
+set -euo pipefail
+cd "$(dirname "$0")"
+ROOT=$PWD
+export WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$HOME/.wine-garnevik}" DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+case "$(uname -m)" in aarch64|arm64) RID=win-arm64 ;; *) RID=win-x64 ;; esac
+
+setup() {
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get update -qq
+  apt-get install -y -qq --no-install-recommends wine wine64 xvfb xauth xdotool xclip gcc libc6-dev libvpx-dev python3 >/dev/null
+  [ -d "$WINEPREFIX" ] || timeout 300 wineboot -i || true
+}
+
+native() { sh 001_vpxmd/stubs/native/build.sh; }
+
+publish() {
+  dotnet publish 002_GarneVik/GarneVik.csproj -c Release -r $RID --self-contained -o out/GarneVik -v q -nologo
+  dotnet publish 002_GarneVik/stubs/PrivacyOverlay/PrivacyOverlay.csproj -c Release -r $RID --self-contained -o out/PrivacyOverlay -v q -nologo
+  dotnet publish 002_GarneVik/stubs/SharingService/SharingService.csproj -c Release -r $RID --self-contained -o out/SharingService -v q -nologo
+}
+
+case "${1:-}" in
+  setup) setup; native ;;
+  test)
+    native
+    dotnet test 001_vpxmd/tests/vpxmd.Tests/vpxmd.Tests.csproj -nologo
+    dotnet publish 002_GarneVik/tests/GarneVik.Tests/GarneVik.Tests.csproj -c Release -r $RID --self-contained -o out/GarneVik.Tests -v q -nologo
+    xvfb-run -a -s "-screen 0 1280x800x24" wine out/GarneVik.Tests/GarneVik.Tests.exe
+    ;;
+  start) publish; OUT=$ROOT/out exec bash 002_GarneVik/stubs/start.sh "${@:2}" ;;
+  example) native; dotnet run --project 001_vpxmd/example -nologo ;;
+  *) sed -n '2,7p' "$0"; exit 2 ;;
+esac
