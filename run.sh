@@ -15,6 +15,7 @@ setup() {
   apt-get update -qq
   apt-get install -y -qq --no-install-recommends wine wine64 xvfb xauth xdotool xclip gcc libc6-dev libvpx-dev python3 >/dev/null
   [ -d "$WINEPREFIX" ] || timeout 300 wineboot -i || true
+  wineserver -w  # a wineserver left from wineboot would bind later runs to no display
 }
 
 native() { sh 001_vpxmd/stubs/native/build.sh; }
@@ -31,6 +32,7 @@ case "${1:-}" in
     native
     dotnet test 001_vpxmd/tests/vpxmd.Tests/vpxmd.Tests.csproj -nologo
     dotnet publish 002_GarneVik/tests/GarneVik.Tests/GarneVik.Tests.csproj -c Release -r $RID --self-contained -o out/GarneVik.Tests -v q -nologo
+    wineserver -w
     xvfb-run -a -s "-screen 0 1280x800x24" wine out/GarneVik.Tests/GarneVik.Tests.exe
     ;;
   start) publish; OUT=$ROOT/out exec bash 002_GarneVik/stubs/start.sh "${@:2}" ;;
