@@ -9,10 +9,10 @@ namespace GarneVik;
 public sealed partial class DxgiScreenCapture
 {
     /// <summary>
-    /// Pointer and caret at one moment. X/Y are the virtual-screen coordinates of the pointer's
-    /// hot spot; the shape (Width x Height, tightly packed BGRA with straight alpha) is drawn with
-    /// its top-left at (X - HotX, Y - HotY). ShapeVersion changes whenever the shape does.
-    /// The caret position is in virtual-screen coordinates too.
+    /// Pointer and caret at one moment. X/Y are the pointer's hot spot in pixels of the captured
+    /// area (as CursorCompositor draws it); the shape (Width x Height, tightly packed BGRA with
+    /// straight alpha) is drawn with its top-left at (X - HotX, Y - HotY). ShapeVersion changes
+    /// whenever the shape does. The caret position is relative to the captured area too.
     /// </summary>
     public readonly record struct CursorState(bool Visible, int X, int Y, int HotX, int HotY, int Width, int Height,
         uint ShapeVersion, byte[]? ShapeBgra, bool CaretVisible, int CaretX, int CaretY);
@@ -21,18 +21,17 @@ public sealed partial class DxgiScreenCapture
     public sealed record MonitorInfo(int Index, string Name, int Left, int Top, int Width, int Height, bool IsPrimary);
 
     /// <summary>
-    /// Alpha-blends the visible pointer shape of <paramref name="cursor"/> into a BGRA frame whose
-    /// top-left pixel is at (<paramref name="originX"/>, <paramref name="originY"/>) of the virtual
-    /// screen; the parts outside the frame are clipped. Destination alpha is left as it is.
+    /// Alpha-blends the visible pointer shape of <paramref name="cursor"/> into a BGRA frame of the
+    /// captured area; the parts outside the frame are clipped. Destination alpha is left as it is.
     /// </summary>
-    internal static unsafe void DrawCursorBgra(IntPtr frame, int pitch, int frameWidth, int frameHeight, CursorState cursor, int originX, int originY)
+    internal static unsafe void DrawCursorBgra(IntPtr frame, int pitch, int frameWidth, int frameHeight, CursorState cursor)
     {
         var shape = cursor.ShapeBgra;
         int w = cursor.Width, h = cursor.Height;
         if (!cursor.Visible || shape == null || w <= 0 || h <= 0 || shape.Length < w * h * 4 || frame == IntPtr.Zero)
             return;
         // Top-left of the shape in frame pixels, then the visible part of the shape.
-        int x0 = cursor.X - cursor.HotX - originX, y0 = cursor.Y - cursor.HotY - originY;
+        int x0 = cursor.X - cursor.HotX, y0 = cursor.Y - cursor.HotY;
         int sx = Math.Max(0, -x0), sy = Math.Max(0, -y0);
         int ex = Math.Min(w, frameWidth - x0), ey = Math.Min(h, frameHeight - y0);
         byte* dst = (byte*)frame;

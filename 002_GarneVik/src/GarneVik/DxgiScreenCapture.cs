@@ -206,14 +206,14 @@ public sealed partial class DxgiScreenCapture : IScreenCapture, IDisposable
     /// <summary>Blends the pointer into a BGRA frame of the captured area (CPU path).</summary>
     public void DrawCursorOnFrame(IntPtr frame, int pitch, int width, int height)
     {
-        if (TryGetCursorState(out var c)) DrawCursorBgra(frame, pitch, width, height, c, MonitorLeft, MonitorTop);
+        if (TryGetCursorState(out var c)) DrawCursorBgra(frame, pitch, width, height, c);
     }
 
-    /// <summary>Latest pointer (virtual-screen hot spot) and caret; false before any pointer update.</summary>
+    /// <summary>Latest pointer hot spot and caret, relative to the captured area; false before any pointer update.</summary>
     public bool TryGetCursorState(out CursorState state)
     {
-        state = new CursorState(_ptrVisible && _shape != null, _ptrLeft + _hotX, _ptrTop + _hotY, _hotX, _hotY, _shapeW, _shapeH,
-            _shapeVersion, _shape, _caretVisible, _caretX, _caretY);
+        state = new CursorState(_ptrVisible && _shape != null, _ptrLeft + _hotX - MonitorLeft, _ptrTop + _hotY - MonitorTop, _hotX, _hotY, _shapeW, _shapeH,
+            _shapeVersion, _shape, _caretVisible, _caretX - MonitorLeft, _caretY - MonitorTop);
         return _hasPointer;
     }
 

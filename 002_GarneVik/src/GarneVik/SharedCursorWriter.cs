@@ -6,7 +6,7 @@
  *   0  uint32 magic 0x43535645 ("EVSC")      4  uint32 version (1)
  *   8  int64  sequence: odd while a write is in progress, even when consistent (same rule as the
  *             frame block: keep a copy only if the sequence before and after is the same even number)
- *  16  int32  visible   20 int32 x   24 int32 y   (x/y: hot spot, virtual-screen pixels)
+ *  16  int32  visible   20 int32 x   24 int32 y   (x/y: hot spot, pixels of the captured area)
  *  28  int32  hotX      32 int32 hotY
  *  36  int32  shape width   40 int32 shape height
  *  44  uint32 shape version (changes whenever the shape does)

@@ -87,6 +87,8 @@ static class PasteProbe
         }
         catch (Exception ex) { Console.WriteLine($"[paste] could not report the end: {ex.Message} (0x{ex.HResult:X8})"); }
         if (data != null) Marshal.ReleaseComObject(data);
+        // Left before the thread ends, so no proxy is released under Wine's loader lock at thread exit.
+        OleUninitialize();
     }
 
     static FORMATETC Format(string name, int index, TYMED tymed) => new()
@@ -127,6 +129,7 @@ static class PasteProbe
     }
 
     [DllImport("ole32.dll")] static extern int OleInitialize(IntPtr reserved);
+    [DllImport("ole32.dll")] static extern void OleUninitialize();
     [DllImport("ole32.dll")] static extern int OleGetClipboard(out ComIDataObject data);
     [DllImport("ole32.dll")] static extern void ReleaseStgMedium(ref STGMEDIUM m);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern uint RegisterClipboardFormatW(string name);

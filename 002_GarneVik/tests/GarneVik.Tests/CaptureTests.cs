@@ -17,10 +17,10 @@ public class CaptureTests
 
     static byte[] Frame(int height) { var f = new byte[Pitch * height]; Array.Fill(f, (byte)100); return f; }
 
-    static void Draw(byte[] frame, CursorState c, int originX, int originY)
+    static void Draw(byte[] frame, CursorState c)
     {
         var h = GCHandle.Alloc(frame, GCHandleType.Pinned);
-        try { DxgiScreenCapture.DrawCursorBgra(h.AddrOfPinnedObject(), Pitch, 4, frame.Length / Pitch, c, originX, originY); }
+        try { DxgiScreenCapture.DrawCursorBgra(h.AddrOfPinnedObject(), Pitch, 4, frame.Length / Pitch, c); }
         finally { h.Free(); }
     }
 
@@ -31,8 +31,8 @@ public class CaptureTests
     public void CursorIsBlendedWithItsHotSpotAtThePointer()
     {
         var f = Frame(3);
-        // Pointer at virtual (12,21), hot spot (1,1), frame origin (10,20): shape top-left at frame (1,0).
-        Draw(f, new CursorState(true, 12, 21, 1, 1, 2, 2, 1, Shape, false, 0, 0), 10, 20);
+        // Pointer at (2,1), hot spot (1,1): shape top-left at frame (1,0).
+        Draw(f, new CursorState(true, 2, 1, 1, 1, 2, 2, 1, Shape, false, 0, 0));
         Assert.Equal(new byte[] { 100, 100, 100, 100 }, f[0..4]);           // left of the shape
         Assert.Equal(new byte[] { 0, 0, 255, 100 }, f[4..8]);               // opaque red, dest alpha kept
         Assert.Equal(new byte[] { 178, 178, 178, 100 }, f[8..12]);          // (255*128 + 100*127) / 255
@@ -45,14 +45,14 @@ public class CaptureTests
     {
         var f = Frame(2);
         // Shape top-left at (-1,-1): only its bottom-right pixel (blue) lands, at (0,0).
-        Draw(f, new CursorState(true, 0, 0, 1, 1, 2, 2, 1, Shape, false, 0, 0), 0, 0);
+        Draw(f, new CursorState(true, 0, 0, 1, 1, 2, 2, 1, Shape, false, 0, 0));
         Assert.Equal(new byte[] { 255, 0, 0, 100 }, f[0..4]);
         // Shape top-left at (3,1): only its top-left pixel (red) lands, at (3,1); row padding stays.
-        Draw(f, new CursorState(true, 3, 1, 0, 0, 2, 2, 1, Shape, false, 0, 0), 0, 0);
+        Draw(f, new CursorState(true, 3, 1, 0, 0, 2, 2, 1, Shape, false, 0, 0));
         Assert.Equal(new byte[] { 0, 0, 255, 100 }, f[(Pitch + 12)..(Pitch + 16)]);
         Assert.All(f[16..20].Concat(f[(Pitch + 16)..]), b => Assert.Equal(100, b));
         var g = Frame(2);
-        Draw(g, new CursorState(false, 1, 1, 0, 0, 2, 2, 1, Shape, false, 0, 0), 0, 0);
+        Draw(g, new CursorState(false, 1, 1, 0, 0, 2, 2, 1, Shape, false, 0, 0));
         Assert.All(g, b => Assert.Equal(100, b));
     }
 
