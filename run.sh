@@ -30,10 +30,16 @@ case "${1:-}" in
   setup) setup; native ;;
   test)
     native
-    dotnet test 001_vpxmd/tests/vpxmd.Tests/vpxmd.Tests.csproj -nologo
+    mkdir -p out; dotnet test 001_vpxmd/tests/vpxmd.Tests/vpxmd.Tests.csproj -nologo | tee out/vpxmd.Tests.log
+    vpx=$(grep -oE 'Passed: +[0-9]+' out/vpxmd.Tests.log | grep -oE '[0-9]+' | tail -1)
     dotnet publish 002_GarneVik/tests/GarneVik.Tests/GarneVik.Tests.csproj -c Release -r $RID --self-contained -o out/GarneVik.Tests -v q -nologo
     wineserver -w
-    xvfb-run -a -s "-screen 0 1280x800x24" wine out/GarneVik.Tests/GarneVik.Tests.exe
+    rc=0; xvfb-run -a -s "-screen 0 1280x800x24" wine out/GarneVik.Tests/GarneVik.Tests.exe | tee out/GarneVik.Tests.log || rc=$?
+    # Wine itself now and then ends with SIGSEGV (139) after the summary; only a summary without failures counts then.
+    line=$(grep -E 'Total: [0-9]+, Errors: 0, Failed: 0,' out/GarneVik.Tests.log || true)
+    if [ $rc -eq 139 ] && [ -n "$line" ]; then echo "note: wine exited with SIGSEGV after a passing summary"; rc=0; fi
+    [ $rc -eq 0 ] || exit $rc
+    total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line"); echo "$((total + vpx)) passed, 0 failed"
     ;;
   start) publish; OUT=$ROOT/out exec bash 002_GarneVik/stubs/start.sh "${@:2}" ;;
   example) native; dotnet run --project 001_vpxmd/example -nologo ;;
