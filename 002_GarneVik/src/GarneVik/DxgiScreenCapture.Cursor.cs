@@ -2,8 +2,10 @@
  * Types and code both screen captures share: the pointer/caret state published to the sharing
  * service and handed to the GPU encoder, the monitor description of MONITORS_LIST, and the CPU
  * routine that blends the pointer shape into a BGRA frame (used by DrawCursorOnFrame of the DXGI
- * and the GDI capture).
+ * and the GDI capture), and the caret read that both captures publish.
  */
+using System.Runtime.InteropServices;
+
 namespace GarneVik;
 
 public sealed partial class DxgiScreenCapture
@@ -54,4 +56,26 @@ public sealed partial class DxgiScreenCapture
             }
         }
     }
+
+    /// <summary>
+    /// Reads the caret of the foreground thread in virtual-screen pixels; false (and 0, 0) when no
+    /// window shows one. Both captures take the caret from here.
+    /// </summary>
+    internal static bool TryReadCaret(out int x, out int y)
+    {
+        x = y = 0;
+        var gti = new GUITHREADINFO { cbSize = Marshal.SizeOf<GUITHREADINFO>() };
+        if (!GetGUIThreadInfo(0, ref gti) || gti.hwndCaret == IntPtr.Zero) return false;
+        var p = new POINT { X = gti.rcCaret.Left, Y = gti.rcCaret.Top };
+        ClientToScreen(gti.hwndCaret, ref p);
+        (x, y) = (p.X, p.Y);
+        return true;
+    }
+
+    [StructLayout(LayoutKind.Sequential)] struct POINT { public int X, Y; }
+    [StructLayout(LayoutKind.Sequential)] struct RECT { public int Left, Top, Right, Bottom; }
+    [StructLayout(LayoutKind.Sequential)]
+    struct GUITHREADINFO { public int cbSize, flags; public IntPtr hwndActive, hwndFocus, hwndCapture, hwndMenuOwner, hwndMoveSize, hwndCaret; public RECT rcCaret; }
+    [DllImport("user32.dll")] static extern bool GetGUIThreadInfo(uint thread, ref GUITHREADINFO gti);
+    [DllImport("user32.dll")] static extern bool ClientToScreen(IntPtr hwnd, ref POINT p);
 }

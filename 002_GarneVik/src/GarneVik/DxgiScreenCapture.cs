@@ -145,7 +145,7 @@ public sealed partial class DxgiScreenCapture : IScreenCapture, IDisposable
     /// </summary>
     public unsafe bool CaptureFrame(Action<IntPtr, int> onCpuFrame, Action<ID3D11Texture2D>? onGpuFrame)
     {
-        UpdateCaret();
+        _caretVisible = TryReadCaret(out _caretX, out _caretY);
         if (_outputChanged || _dups.Count == 0 || DesktopSwitchRequested) return false;
         bool got = false, changed = false;
         int accumulated = 0, metadata = 0;
@@ -353,17 +353,6 @@ public sealed partial class DxgiScreenCapture : IScreenCapture, IDisposable
         _shapeVersion++;
     }
 
-    /// <summary>Reads the caret of the foreground thread in virtual-screen pixels.</summary>
-    void UpdateCaret()
-    {
-        var gti = new GUITHREADINFO { cbSize = Marshal.SizeOf<GUITHREADINFO>() };
-        _caretVisible = GetGUIThreadInfo(0, ref gti) && gti.hwndCaret != IntPtr.Zero;
-        if (!_caretVisible) return;
-        var p = new POINT { X = gti.rcCaret.Left, Y = gti.rcCaret.Top };
-        ClientToScreen(gti.hwndCaret, ref p);
-        (_caretX, _caretY) = (p.X, p.Y);
-    }
-
     /// <summary>The desktop outputs of the capture adapter, from a fresh factory.</summary>
     (List<IDXGIOutput1>, OutputDescription[]) EnumerateOutputs()
     {
@@ -401,21 +390,8 @@ public sealed partial class DxgiScreenCapture : IScreenCapture, IDisposable
     }
 
     /// <summary>Name of the calling thread's desktop ("Default", "Winlogon"), or "" when unreadable.</summary>
-    static string ThreadDesktopName()
-    {
-        var buf = new char[256];
-        return GetUserObjectInformationW(GetThreadDesktop(GetCurrentThreadId()), 2 /* UOI_NAME */, buf, buf.Length * 2, out _)
-            ? new string(buf).TrimEnd('\0') : "";
-    }
+    static string ThreadDesktopName() => NativeInput.DesktopName(GetThreadDesktop(GetCurrentThreadId()));
 
-    [StructLayout(LayoutKind.Sequential)] struct POINT { public int X, Y; }
-    [StructLayout(LayoutKind.Sequential)] struct RECT { public int Left, Top, Right, Bottom; }
-    [StructLayout(LayoutKind.Sequential)]
-    struct GUITHREADINFO { public int cbSize, flags; public IntPtr hwndActive, hwndFocus, hwndCapture, hwndMenuOwner, hwndMoveSize, hwndCaret; public RECT rcCaret; }
-    [DllImport("user32.dll")] static extern bool GetGUIThreadInfo(uint thread, ref GUITHREADINFO gti);
-    [DllImport("user32.dll")] static extern bool ClientToScreen(IntPtr hwnd, ref POINT p);
     [DllImport("user32.dll")] static extern IntPtr GetThreadDesktop(uint threadId);
     [DllImport("kernel32.dll")] static extern uint GetCurrentThreadId();
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    static extern bool GetUserObjectInformationW(IntPtr obj, int index, char[] info, int len, out int needed);
 }
