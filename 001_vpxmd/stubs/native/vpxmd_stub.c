@@ -93,7 +93,8 @@ vpx_codec_err_t enc_init_multi(vpx_codec_ctx_t *c, vpx_codec_iface_t *i, vpx_cod
 
 vpx_codec_err_t vpx_codec_enc_config_set(vpx_codec_ctx_t *c, const vpx_codec_enc_cfg_t *cfg) {
   vpx_codec_enc_cfg_t full;
-  if (!c || !c->priv || !cfg) return REAL(vpx_codec_enc_config_set)(c, NULL);
+  if (!c || !c->priv || !cfg || !(REAL(vpx_codec_get_caps)(c->iface) & VPX_CODEC_CAP_ENCODER))
+    return REAL(vpx_codec_enc_config_set)(c, cfg); /* libvpx's own checks answer; a decoder has no enc config */
   full = *c->config.enc; /* the encoder's current full configuration */
   memcpy(&full, cfg, CFG_HEAD);
   return REAL(vpx_codec_enc_config_set)(c, &full);

@@ -34,7 +34,7 @@ public unsafe class VpxmdTests
         return ctx;
     }
 
-    /// <summary>A pinned I420 picture (gradient moved by n) and the VpxImage wrapping it.</summary>
+    /// <summary>A pinned I420 picture (gradient moved by n) and the VpxImage wrapping it; the caller keeps px alive while libvpx reads it.</summary>
     static VpxImage Picture(int n, out byte[] px)
     {
         px = GC.AllocateArray<byte>((int)(W * H * 3 / 2), pinned: true);
@@ -71,6 +71,7 @@ public unsafe class VpxmdTests
         Assert.Equal(VPX_CODEC_ABI_MISMATCH, vpx_encoder.VpxCodecEncInitVer(new VpxCodecCtx(), vp8cx.VpxCodecVp8Cx(), cfg, 0, EncAbi + 1));
         ((VpxCodecEncCfg.__Internal*)cfg.__Instance)->g_w = 2 * W; // larger than at init
         Assert.Equal(VPX_CODEC_INVALID_PARAM, vpx_encoder.VpxCodecEncConfigSet(ctx, cfg));
+        Assert.Equal(VPX_CODEC_INCAPABLE, vpx_encoder.VpxCodecEncConfigSet(Decoder(vp8dx.VpxCodecVp8Dx()), cfg));
     }
 
     [Fact]
@@ -91,7 +92,8 @@ public unsafe class VpxmdTests
         Assert.Null(vpx_encoder.VpxCodecGetPreviewFrame(ctx));
         for (int n = 0; n < 4; n++)
         {
-            Assert.Equal(VPX_CODEC_OK, vpx_encoder.VpxCodecEncode(ctx, Picture(n, out _), n, 1, 0, 1));
+            Assert.Equal(VPX_CODEC_OK, vpx_encoder.VpxCodecEncode(ctx, Picture(n, out var px), n, 1, 0, 1));
+            GC.KeepAlive(px); // libvpx reads the pixels through the image until the call returns
             IntPtr iter = 0;
             var pkt = Next(ctx, ref iter);
             Assert.Equal(VpxCodecCxPktKind.VPX_CODEC_CX_FRAME_PKT, pkt.Kind);
@@ -115,7 +117,8 @@ public unsafe class VpxmdTests
         var mem = (IntPtr)NativeMemory.Alloc(1 << 16);
         using var buf = new VpxFixedBuf { Buf = mem, Sz = 1 << 16 };
         Assert.Equal(VPX_CODEC_OK, vpx_encoder.VpxCodecSetCxDataBuf(ctx, buf, 8, 8));
-        vpx_encoder.VpxCodecEncode(ctx, Picture(0, out _), 0, 1, 0, 1);
+        vpx_encoder.VpxCodecEncode(ctx, Picture(0, out var px), 0, 1, 0, 1);
+        GC.KeepAlive(px);
         IntPtr iter = 0;
         var pkt = Next(ctx, ref iter);
         Assert.Equal(pkt.Bytes, new Span<byte>((void*)mem, (int)pkt.Sz).ToArray());
@@ -123,7 +126,8 @@ public unsafe class VpxmdTests
         NativeMemory.Free((void*)mem);
 
         var vp9 = Encoder(vp8cx.VpxCodecVp9Cx(), out _); // VP9's default lag is 25 frames
-        vpx_encoder.VpxCodecEncode(vp9, Picture(0, out _), 0, 1, 0, 1);
+        vpx_encoder.VpxCodecEncode(vp9, Picture(0, out px), 0, 1, 0, 1);
+        GC.KeepAlive(px);
         iter = 0;
         Assert.Null(Next(vp9, ref iter));
         Assert.Equal(VPX_CODEC_OK, vpx_encoder.VpxCodecEncode(vp9, null, 1, 1, 0, 1));
@@ -144,7 +148,8 @@ public unsafe class VpxmdTests
         Assert.Equal(VPX_CODEC_INVALID_PARAM, vp8.VpxCodecControlVP8COPY_REFERENCE(ctx, 2, null));
 
         var vp9 = Encoder(vp8cx.VpxCodecVp9Cx(), out _);
-        vpx_encoder.VpxCodecEncode(vp9, Picture(0, out _), 0, 1, 0, 1);
+        vpx_encoder.VpxCodecEncode(vp9, Picture(0, out var px), 0, 1, 0, 1);
+        GC.KeepAlive(px);
         vpx_encoder.VpxCodecEncode(vp9, null, 1, 1, 0, 1);
         using var r9 = new Vp9RefFrame();
         var f = (Vp9RefFrame.__Internal*)r9.__Instance;
