@@ -146,6 +146,7 @@ public sealed partial class DxgiScreenCapture : IScreenCapture, IDisposable
     public unsafe bool CaptureFrame(Action<IntPtr, int> onCpuFrame, Action<ID3D11Texture2D>? onGpuFrame)
     {
         _caretVisible = TryReadCaret(out _caretX, out _caretY);
+        LastCaptureHadDesktopChanges = false; LastAccumulatedFrames = LastTotalMetadataBufferSize = 0; // of this call, frame or not
         if (_outputChanged || _dups.Count == 0 || DesktopSwitchRequested) return false;
         bool got = false, changed = false;
         int accumulated = 0, metadata = 0;

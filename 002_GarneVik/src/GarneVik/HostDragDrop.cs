@@ -26,7 +26,7 @@ internal static class HostDragDrop
         {
             try
             {
-                System.Windows.Forms.Application.OleRequired();
+                OleInitialize(0);
                 var data = VirtualFileClipboard.Create(stage, items);
                 if (picture != null) DragImage.Attach(data, picture);
                 FileLog.Info($"[Drag] {id}: dragging {items.Count} item(s) of {stage}");
@@ -40,7 +40,11 @@ internal static class HostDragDrop
                 FileLog.Info($"[Drag] {id}: failed: {ex.Message}");
                 done(0, ex.Message);
             }
-            finally { Drags.TryRemove(id, out _); }
+            finally
+            {
+                Drags.TryRemove(id, out _);
+                OleUninitialize(); // while the thread can still run managed code: the target's references to our objects go now
+            }
         }) { IsBackground = true, Name = "HostDrag" };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
@@ -70,5 +74,7 @@ internal static class HostDragDrop
         [PreserveSig] int GiveFeedback(int effect);
     }
 
+    [DllImport("ole32.dll")] static extern int OleInitialize(IntPtr reserved);
+    [DllImport("ole32.dll")] static extern void OleUninitialize();
     [DllImport("ole32.dll")] static extern int DoDragDrop(ComIDataObject data, IDropSource source, int okEffects, out int effect);
 }

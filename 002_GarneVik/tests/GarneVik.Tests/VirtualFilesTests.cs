@@ -1,7 +1,7 @@
 /*
  * Virtual files on the clipboard and host drags: a paste reader (OleGetClipboard + FileGroupDescriptorW
  * + FileContents, as a Windows program pastes) waits for the staged bytes, pulls, gives up or is
- * aborted; a drag is cancelled by End(id, false).
+ * aborted; a drag is cancelled by End(id, false), or dropped onto a window that reads the files.
  */
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -32,6 +32,14 @@ public class VirtualFilesTests
     {
         OleInitialize(0);
         Marshal.ThrowExceptionForHR(OleGetClipboard(out var data));
+        var s = Contents(data, index, out name);
+        Marshal.ReleaseComObject(data);
+        return s;
+    }
+
+    /// <summary>File <paramref name="index"/>'s name from FileGroupDescriptorW and its FileContents stream.</summary>
+    static IStream Contents(ComIDataObject data, int index, out string name)
+    {
         var f = Fmt("FileGroupDescriptorW", -1, TYMED.TYMED_HGLOBAL);
         data.GetData(ref f, out var m);
         name = Marshal.PtrToStringUni(GlobalLock(m.unionmember) + 4 + index * 592 + 72)!;
@@ -40,7 +48,6 @@ public class VirtualFilesTests
         data.GetData(ref f, out m);
         var s = (IStream)Marshal.GetObjectForIUnknown(m.unionmember);
         ReleaseStgMedium(ref m); // every reference is dropped before the thread ends, as OLE needs
-        Marshal.ReleaseComObject(data);
         return s;
     }
 
@@ -105,6 +112,46 @@ public class VirtualFilesTests
         Thread.Sleep(500);
         HostDragDrop.End("t-drag", false);
         Assert.Equal((0, (string?)null), await done.Task.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
+    }
+
+    [Fact]
+    public async Task DragEndWithDrop_DeliversTheFilesToTheWindowUnderThePointer()
+    {
+        var stage = NewStage();
+        File.WriteAllText(Path.Combine(stage, "a.txt"), "dropped bytes");
+        var received = new TaskCompletionSource<(string, string)>();
+        using var shown = new ManualResetEventSlim();
+        Form form = null!;
+        var ui = new Thread(() => // the target program's UI thread
+        {
+            form = new Form { StartPosition = FormStartPosition.Manual, Bounds = new(100, 100, 300, 200), AllowDrop = true, TopMost = true };
+            form.DragEnter += (_, e) => e.Effect = DragDropEffects.Copy;
+            form.DragOver += (_, e) => e.Effect = DragDropEffects.Copy;
+            form.DragDrop += (_, e) => // as a Windows program takes dropped virtual files
+            {
+                var s = Contents((ComIDataObject)e.Data, 0, out var name);
+                var buf = new byte[13];
+                s.Read(buf, buf.Length, 0);
+                received.TrySetResult((name, System.Text.Encoding.ASCII.GetString(buf)));
+            };
+            form.Shown += (_, _) => shown.Set();
+            Application.Run(form);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(shown.Wait(10000));
+        Cursor.Position = new(250, 200);
+
+        var done = new TaskCompletionSource<(int, string?)>(TaskCreationOptions.RunContinuationsAsynchronously); // not on the drag thread
+        HostDragDrop.Begin("t-drop", stage, [new("a.txt", 13, false)], null, (e, err) => done.TrySetResult((e, err)));
+        Thread.Sleep(500);
+        HostDragDrop.End("t-drop", true);
+        var ct = TestContext.Current.CancellationToken;
+        Assert.Equal((1, (string?)null), await done.Task.WaitAsync(TimeSpan.FromSeconds(10), ct)); // DROPEFFECT_COPY
+        Assert.Equal(("a.txt", "dropped bytes"), await received.Task.WaitAsync(TimeSpan.FromSeconds(10), ct));
+        Thread.Sleep(500); // the drag thread ends meanwhile; its teardown must not take the process down
+        form.Invoke(form.Close);
+        ui.Join();
     }
 
     [DllImport("ole32.dll")] static extern int OleInitialize(IntPtr reserved);
