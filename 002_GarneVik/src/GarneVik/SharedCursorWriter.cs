@@ -14,12 +14,10 @@
  *  60  int32  shape length in bytes (width*height*4, or 0 when there is no shape / it is too big)
  *  64  shape: tightly packed BGRA rows, straight alpha
  */
-using System.IO.MemoryMappedFiles;
-
 namespace GarneVik;
 
 /// <summary>Writer of the cursor block; one per capture session.</summary>
-public sealed unsafe class SharedCursorWriter : IDisposable
+public sealed unsafe class SharedCursorWriter : SharedSeqBlock
 {
     /// <summary>Name of the shared-memory block.</summary>
     public const string Name = "Local\\EvsarixSharedCursor";
@@ -28,24 +26,10 @@ public sealed unsafe class SharedCursorWriter : IDisposable
     /// <summary>Largest shape: 256 x 256 BGRA.</summary>
     public const int ShapeCapacity = 256 * 256 * 4;
 
-    readonly MemoryMappedFile _map;
-    readonly MemoryMappedViewAccessor _view;
-    readonly byte* _p;
-    long _seq;
     long _lastVersion = -1;
 
     /// <summary>Creates or opens the block and maps it.</summary>
-    public SharedCursorWriter()
-    {
-        _map = MemoryMappedFile.CreateOrOpen(Name, HeaderSize + ShapeCapacity);
-        _view = _map.CreateViewAccessor();
-        byte* p = null;
-        _view.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
-        _p = p + _view.PointerOffset;
-        _seq = (*(long*)(_p + 8) + 1) & ~1L;
-        *(uint*)_p = 0x43535645;
-        *(int*)(_p + 4) = 1;
-    }
+    public SharedCursorWriter() : base(Name, HeaderSize + ShapeCapacity, 0x43535645) { }
 
     /// <summary>Publishes <paramref name="c"/>; the shape bytes are copied only when its version changed.</summary>
     public void Write(DxgiScreenCapture.CursorState c)
@@ -53,20 +37,12 @@ public sealed unsafe class SharedCursorWriter : IDisposable
         var shape = c.ShapeBgra;
         int len = shape != null && c.Width > 0 && c.Height > 0 && c.Width * c.Height * 4 <= Math.Min(shape.Length, ShapeCapacity)
             ? c.Width * c.Height * 4 : 0;
-        Volatile.Write(ref *(long*)(_p + 8), ++_seq);
+        Bump();
         if (_lastVersion != c.ShapeVersion && len > 0) fixed (byte* s = shape) Buffer.MemoryCopy(s, _p + HeaderSize, ShapeCapacity, len);
         _lastVersion = c.ShapeVersion;
         int* h = (int*)(_p + 16);
         h[0] = c.Visible ? 1 : 0; h[1] = c.X; h[2] = c.Y; h[3] = c.HotX; h[4] = c.HotY; h[5] = c.Width; h[6] = c.Height;
         h[7] = (int)c.ShapeVersion; h[8] = c.CaretVisible ? 1 : 0; h[9] = c.CaretX; h[10] = c.CaretY; h[11] = len;
-        Volatile.Write(ref *(long*)(_p + 8), ++_seq);
-    }
-
-    /// <summary>Unmaps the view and closes the block handle.</summary>
-    public void Dispose()
-    {
-        _view.SafeMemoryMappedViewHandle.ReleasePointer();
-        _view.Dispose();
-        _map.Dispose();
+        Bump();
     }
 }

@@ -16,6 +16,7 @@
  *  48  int32  accumulated frames   52 int32 metadata size (bytes of dirty/move metadata)
  *  56  int32  payload length       60 int32 reserved
  *  64  payload
+ * SharedSeqBlock, at the end, maps a block and keeps its sequence; the cursor block uses it too.
  */
 using System.IO.MemoryMappedFiles;
 
@@ -25,7 +26,7 @@ namespace GarneVik;
 /// Writer of the frame block; one per capture session. The block keeps its fixed size across
 /// sessions because the reader may hold it open.
 /// </summary>
-public sealed unsafe class SharedFrameWriter : IDisposable
+public sealed unsafe class SharedFrameWriter : SharedSeqBlock
 {
     /// <summary>Name of the shared-memory block.</summary>
     public const string Name = "Local\\EvsarixSharedFrames";
@@ -36,25 +37,10 @@ public sealed unsafe class SharedFrameWriter : IDisposable
     /// <summary>Magic number at offset 0 ("EVSF").</summary>
     public const uint Magic = 0x46535645;
 
-    readonly MemoryMappedFile _map;
-    readonly MemoryMappedViewAccessor _view;
-    readonly byte* _p;
-    long _seq;
     bool _loggedTooBig;
 
     /// <summary>Creates or opens the block and maps it.</summary>
-    public SharedFrameWriter()
-    {
-        _map = MemoryMappedFile.CreateOrOpen(Name, HeaderSize + (long)PayloadCapacity);
-        _view = _map.CreateViewAccessor();
-        byte* p = null;
-        _view.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
-        _p = p + _view.PointerOffset;
-        // Continue an existing sequence so a reader that kept the block open sees new frames.
-        _seq = (*(long*)(_p + 8) + 1) & ~1L;
-        *(uint*)_p = Magic;
-        *(int*)(_p + 4) = 1;
-    }
+    public SharedFrameWriter() : base(Name, HeaderSize + (long)PayloadCapacity, Magic) { }
 
     /// <summary>
     /// Publishes a raw BGRA frame of <paramref name="height"/> rows of <paramref name="pitch"/> bytes
@@ -71,7 +57,7 @@ public sealed unsafe class SharedFrameWriter : IDisposable
             _loggedTooBig = true;
             return;
         }
-        BeginWrite();
+        Bump();
         Buffer.MemoryCopy((void*)data, _p + HeaderSize, PayloadCapacity, len);
         drawCursor?.Invoke((IntPtr)(_p + HeaderSize), pitch, width, height);
         EndWrite(width, height, pitch, 0, desktopChanged, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), accumulatedFrames, metadataSize, (int)len);
@@ -81,7 +67,7 @@ public sealed unsafe class SharedFrameWriter : IDisposable
     public void WriteEncodedFrame(byte[] data, int width, int height, long timestampMs, bool desktopChanged)
     {
         if (data.Length > PayloadCapacity) return;
-        BeginWrite();
+        Bump();
         fixed (byte* s = data) Buffer.MemoryCopy(s, _p + HeaderSize, PayloadCapacity, data.Length);
         EndWrite(width, height, 0, 1, desktopChanged, timestampMs, 1, 0, data.Length);
     }
@@ -89,12 +75,10 @@ public sealed unsafe class SharedFrameWriter : IDisposable
     /// <summary>Marks the stream inactive (the last frame stays in the block).</summary>
     public void SetInactive()
     {
-        BeginWrite();
+        Bump();
         *(int*)(_p + 16) = 0;
-        Volatile.Write(ref *(long*)(_p + 8), ++_seq);
+        Bump();
     }
-
-    void BeginWrite() => Volatile.Write(ref *(long*)(_p + 8), ++_seq);
 
     void EndWrite(int width, int height, int pitch, int format, bool changed, long ts, int accumulated, int metadata, int length)
     {
@@ -108,8 +92,38 @@ public sealed unsafe class SharedFrameWriter : IDisposable
         *(int*)(_p + 48) = accumulated;
         *(int*)(_p + 52) = metadata;
         *(int*)(_p + 56) = length;
-        Volatile.Write(ref *(long*)(_p + 8), ++_seq);
+        Bump();
     }
+}
+
+/// <summary>
+/// A fixed-size named block with the header the frame and cursor blocks share: magic at 0, version 1
+/// at 4 and the sequence at 8, which a write moves to odd before it and to even after it (<see cref="Bump"/>).
+/// </summary>
+public abstract unsafe class SharedSeqBlock : IDisposable
+{
+    readonly MemoryMappedFile _map;
+    readonly MemoryMappedViewAccessor _view;
+    /// <summary>Start of the mapped block.</summary>
+    protected readonly byte* _p;
+    long _seq;
+
+    /// <summary>Creates or opens block <paramref name="name"/> of <paramref name="size"/> bytes, maps it and writes the magic and version.</summary>
+    protected SharedSeqBlock(string name, long size, uint magic)
+    {
+        _map = MemoryMappedFile.CreateOrOpen(name, size);
+        _view = _map.CreateViewAccessor();
+        byte* p = null;
+        _view.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
+        _p = p + _view.PointerOffset;
+        // Continue an existing sequence so a reader that kept the block open sees new writes.
+        _seq = (*(long*)(_p + 8) + 1) & ~1L;
+        *(uint*)_p = magic;
+        *(int*)(_p + 4) = 1;
+    }
+
+    /// <summary>Advances the sequence: odd before a write, even after it.</summary>
+    protected void Bump() => Volatile.Write(ref *(long*)(_p + 8), ++_seq);
 
     /// <summary>Unmaps the view and closes the block handle.</summary>
     public void Dispose()
