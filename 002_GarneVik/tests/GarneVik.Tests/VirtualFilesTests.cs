@@ -139,14 +139,14 @@ public class VirtualFilesTests
         });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
-        Assert.True(shown.Wait(10000));
+        var ct = TestContext.Current.CancellationToken;
+        Assert.True(shown.Wait(10000, ct));
         Cursor.Position = new(250, 200);
 
         var done = new TaskCompletionSource<(int, string?)>(TaskCreationOptions.RunContinuationsAsynchronously); // not on the drag thread
         HostDragDrop.Begin("t-drop", stage, [new("a.txt", 13, false)], null, (e, err) => done.TrySetResult((e, err)));
         Thread.Sleep(500);
         HostDragDrop.End("t-drop", true);
-        var ct = TestContext.Current.CancellationToken;
         Assert.Equal((1, (string?)null), await done.Task.WaitAsync(TimeSpan.FromSeconds(10), ct)); // DROPEFFECT_COPY
         Assert.Equal(("a.txt", "dropped bytes"), await received.Task.WaitAsync(TimeSpan.FromSeconds(10), ct));
         Thread.Sleep(500); // the drag thread ends meanwhile; its teardown must not take the process down
