@@ -71,8 +71,10 @@ internal sealed class ClipboardSync : IDisposable
             return;
         }
 
-        // With no listener window, the text is set from a short-lived STA thread of its own.
-        var t = new Thread(() => ApplyRemoteTextOnClipboardThread(text));
+        // With no listener window, the text is set from a short-lived STA thread of its own, which
+        // leaves OLE before it ends: that hands the text to the clipboard, else the ended thread
+        // keeps it and later offers fail with CLIPBRD_E_CANT_OPEN.
+        var t = new Thread(() => { ApplyRemoteTextOnClipboardThread(text); OleUninitialize(); });
         t.SetApartmentState(ApartmentState.STA);
         t.IsBackground = true;
         t.Start();
@@ -372,6 +374,9 @@ internal sealed class ClipboardSync : IDisposable
         // keep the process alive.
         try { _thread.Join(1000); } catch { }
     }
+
+    [DllImport("ole32.dll")]
+    private static extern void OleUninitialize();
 
     /// <summary>
     /// An invisible 1x1 form (zero opacity, no taskbar entry, hidden on Load) that exists only to

@@ -1,6 +1,7 @@
 /*
  * Tests of the clipboard helpers: rich bundle packing and chunk assembly, file list expansion,
- * staging folders and the relative-name check, and one rich copy through the real clipboard.
+ * staging folders and the relative-name check, one rich copy through the real clipboard, and the
+ * viewer's text set with no listener running.
  */
 using System.Collections.Specialized;
 using System.Text;
@@ -10,7 +11,7 @@ using Xunit;
 
 namespace GarneVik.Tests;
 
-/// <summary>Tests of RichClipboard, RichClipboardAssembler and FileGestures.</summary>
+/// <summary>Tests of RichClipboard, RichClipboardAssembler, FileGestures and ClipboardSync's text apply.</summary>
 public class ClipboardTests
 {
     static readonly List<RichClipboard.Format> Copy =
@@ -111,29 +112,29 @@ public class ClipboardTests
         => Assert.Equal(safe, FileGestures.IsSafeRelative(rel));
 
     [Fact]
-    public void RichCopy_AppliedToTheRealClipboard_IsCapturedBack()
+    public void RichCopy_AppliedToTheRealClipboard_IsCapturedBack() => VirtualFilesTests.OnSta(() =>
     {
-        Exception? error = null;
-        var t = new Thread(() =>
-        {
-            try
-            {
-                using var owner = new Form();
-                var html = Copy[1];
-                Assert.Equal("plain", RichClipboard.Apply(owner.Handle, [Copy[0], html]));
-                Assert.Equal("plain", Clipboard.GetText());
-                var got = RichClipboard.Capture();
-                Assert.NotNull(got);
-                Assert.Equal(html.Data, got.Single(f => f.Name == "HTML Format").Data.Take(html.Data.Length));
+        using var owner = new Form();
+        var html = Copy[1];
+        Assert.Equal("plain", RichClipboard.Apply(owner.Handle, [Copy[0], html]));
+        Assert.Equal("plain", Clipboard.GetText());
+        var got = RichClipboard.Capture();
+        Assert.NotNull(got);
+        Assert.Equal(html.Data, got.Single(f => f.Name == "HTML Format").Data.Take(html.Data.Length));
 
-                Clipboard.SetText("text only");
-                Assert.Null(RichClipboard.Capture());
-            }
-            catch (Exception ex) { error = ex; }
-        });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (error != null) throw error;
+        Clipboard.SetText("text only");
+        Assert.Null(RichClipboard.Capture());
+        return 0;
+    });
+
+    [Fact]
+    public void RemoteText_WithNoListener_ReachesTheClipboard_AndLeavesItToLaterOffers()
+    {
+        ClipboardSync.ApplyRemoteText("viewer text"); // no listener runs here: a thread of its own sets it
+        string? got = null;
+        for (int i = 0; i < 50 && got != "viewer text"; i++) { Thread.Sleep(100); got = VirtualFilesTests.OnSta(Clipboard.GetText); }
+        Assert.Equal("viewer text", got);
+        Thread.Sleep(500); // that thread has ended; had it kept the clipboard, the offer fails (CLIPBRD_E_CANT_OPEN)
+        VirtualFileClipboard.SetOnClipboard(Directory.CreateTempSubdirectory("gvclip").FullName, [new("a.txt", 1, false)]);
     }
 }

@@ -15,12 +15,13 @@ public class VirtualFilesTests
 {
     static string NewStage() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vf-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    /// <summary>Runs <paramref name="f"/> on a fresh STA thread, as a pasting program's UI thread.</summary>
-    static T OnSta<T>(Func<T> f)
+    /// <summary>Runs <paramref name="f"/> on a fresh STA thread, as a pasting or copying program's UI thread.</summary>
+    internal static T OnSta<T>(Func<T> f)
     {
         T r = default!; Exception? err = null;
         // OLE is left before the thread ends: proxies released in the thread's exit would call the
-        // clipboard thread while holding Wine's loader lock, and deadlock.
+        // clipboard thread while holding Wine's loader lock, and deadlock; and a copy made on the
+        // thread would stay owned by it, so later offers fail with CLIPBRD_E_CANT_OPEN.
         var t = new Thread(() => { try { r = f(); } catch (Exception e) { err = e; } finally { OleUninitialize(); } });
         t.SetApartmentState(ApartmentState.STA);
         t.Start(); t.Join();
