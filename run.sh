@@ -8,6 +8,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 ROOT=$PWD
 export WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$HOME/.wine-garnevik}" DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+# Under Wine, .NET's write-xor-execute code mapping ends a process with "Internal CLR error" when a
+# collected dynamic method is freed (after a full GC); the programs run under Wine turn it off.
+export DOTNET_EnableWriteXorExecute=0
 case "$(uname -m)" in aarch64|arm64) RID=win-arm64 ;; *) RID=win-x64 ;; esac
 
 setup() {

@@ -437,11 +437,12 @@ class Program
         Console.CancelKeyPress += (s, e) =>
         {
             // Cancelling the default Ctrl+C termination lets shutdown run the audio and overlay
-            // cleanup below. Setting captureActive wakes the outer Wait so that loop can see
-            // shutdown and break.
+            // cleanup below. While capture runs, resetting captureActive ends the capture loop;
+            // otherwise setting it wakes the outer Wait. Either way that loop then sees shutdown
+            // and breaks.
             e.Cancel = true;
             shutdown = true;
-            captureActive.Set();
+            if (captureActive.IsSet) captureActive.Reset(); else captureActive.Set();
             StopAudioOnCaptureStop();
         };
 
@@ -820,6 +821,14 @@ class Program
                             encCaptureSw.Restart();
                         })
                         : capture.CaptureFrame(copyCpuFrame);
+                    // A live reconfigure that opened no codec leaves the encoder unavailable; the
+                    // raw path takes over, as when the encoder cannot be built.
+                    if (gpuEncoder != null && !gpuEncoder.Available)
+                    {
+                        gpuEncoder.Dispose();
+                        gpuEncoder = null;
+                        FileLog.Info("[Capture] GPU encode unavailable after reconfigure — raw path");
+                    }
                     // Checked after the capture call so a switch detected during this capture
                     // exits before anything else is published.
                     if (capture.DesktopSwitchRequested)

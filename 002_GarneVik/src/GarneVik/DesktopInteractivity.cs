@@ -31,6 +31,9 @@ internal static class DesktopInteractivity
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool SetThreadDesktop(IntPtr hDesktop);
 
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool CloseDesktop(IntPtr hDesktop);
+
     /// <summary>
     /// Attach the calling thread to the interactive desktop (winsta0 / Default or
     /// winsta0 / Winlogon). Required so SetCursorPos / SendInput actually reach the
@@ -69,6 +72,7 @@ internal static class DesktopInteractivity
             if (!SetThreadDesktop(desktop))
             {
                 FileLog.Info($"[Desktop] SetThreadDesktop({desktopName}) failed: {Marshal.GetLastWin32Error()}");
+                CloseDesktop(desktop);
                 return;
             }
             FileLog.Info($"[Desktop] Main thread attached to desktop winsta0\\{desktopName}");

@@ -424,10 +424,11 @@ internal sealed class HwVideoEncoder : IDisposable
         }
         catch (Exception e)
         {
-            FileLog.Info("[HwEnc] reconfigure failed (" + e.Message + ") — keeping previous");
-            // On failure the encoder stays usable only while a codec context exists; Encode
-            // otherwise returns null.
-            Available = _ctx != null;   // old codec context may still be live
+            FileLog.Info("[HwEnc] reconfigure failed (" + e.Message + ") — encoder unavailable");
+            // OpenCodec freed the previous codec before its first attempt, so the encoder stays
+            // usable only if a context actually opened; Encode otherwise returns null and the
+            // capture loop falls back to the raw path.
+            Available = _ctx != null && ffmpeg.avcodec_is_open(_ctx) != 0;
         }
     }
 

@@ -114,7 +114,7 @@ internal sealed class IpcRemoteInput : IDisposable
             // cause a null dereference.
             var w = _serverWriter;
             if (w == null) return;
-            w.WriteLine(JsonSerializer.Serialize(new { command = "USER_STOP_SHARING" }));
+            lock (_sendGate) w.WriteLine(JsonSerializer.Serialize(new { command = "USER_STOP_SHARING" }));
             FileLog.Info("[IPC] Sent USER_STOP_SHARING");
         }
         catch (Exception ex) { FileLog.Info($"[IPC] SendStopSharing error: {ex.Message}"); }
@@ -155,7 +155,7 @@ internal sealed class IpcRemoteInput : IDisposable
             bool combined = IsCombined?.Invoke() ?? false;
             bool supportsCombined = SupportsCombinedProvider?.Invoke() ?? false;
             // With no monitors, desktop serialises as JSON null and monitors as an empty array.
-            w.WriteLine(JsonSerializer.Serialize(new { command = "MONITORS_LIST", current = state.Value.current, combined, supportsCombined, desktop, monitors = arr }));
+            lock (_sendGate) w.WriteLine(JsonSerializer.Serialize(new { command = "MONITORS_LIST", current = state.Value.current, combined, supportsCombined, desktop, monitors = arr }));
             FileLog.Info($"[IPC] MONITORS_LIST sent ({arr.Length} monitors, current={state.Value.current}, combined={combined}, supportsCombined={supportsCombined}, desktop={(desktop == null ? "none" : $"{maxR - minL}x{maxB - minT}")})");
         }
         catch (Exception ex) { FileLog.Info($"[IPC] PushMonitorsList error: {ex.Message}"); }
@@ -363,8 +363,8 @@ internal sealed class IpcRemoteInput : IDisposable
 
     /// <summary>
     /// One pass per connection: connect, authenticate, read until the stream closes, then wait 3
-    /// seconds before the next attempt. A cancellation exception ends the loop entirely, while
-    /// other errors are logged and retried.
+    /// seconds before the next attempt. Cancellation by Stop ends the loop entirely, while other
+    /// errors, a connect timeout among them, are logged and retried.
     /// </summary>
     private async Task ConnectLoop(CancellationToken ct)
     {
@@ -387,20 +387,20 @@ internal sealed class IpcRemoteInput : IDisposable
                 // UTF-8 without a byte order mark, and AutoFlush so each WriteLine is sent at once
                 // rather than held in a buffer.
                 writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
-                // Published before authentication, so static senders may already write while the
-                // connect message is still going out.
-                _serverWriter = writer;
 
                 // The token is sent as the first line, before the service's commands are read.
                 var token = LoadAuthToken();
                 FileLog.Info($"[IPC] Sending REMOTE_INPUT_CONNECT (token len={token.Length})");
                 await writer.WriteLineAsync(JsonSerializer.Serialize(new { command = "REMOTE_INPUT_CONNECT", token }));
+                // Published only after authentication, so no static sender's line can go out
+                // before or into the connect message.
+                _serverWriter = writer;
 
                 // Returns when the server closes the stream or ct is cancelled; the finally block
                 // then detaches the writer.
                 await ReadLoop(stream, writer, ct);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }
@@ -623,7 +623,7 @@ internal sealed class IpcRemoteInput : IDisposable
         {
             case "REMOTE_SCREEN_INFO":
                 var (ww, wh) = NativeInput.GetScreenSize();
-                await writer.WriteLineAsync(JsonSerializer.Serialize(new { command = "SCREEN_INFO_RESPONSE", width = ww, height = wh }));
+                lock (_sendGate) writer.WriteLine(JsonSerializer.Serialize(new { command = "SCREEN_INFO_RESPONSE", width = ww, height = wh }));
                 break;
             case "REMOTE_MOUSE_MOVE_ABS":
                 // Missing coordinates default to 0.
@@ -766,7 +766,7 @@ internal sealed class IpcRemoteInput : IDisposable
                 if (jpegB64 != null)
                 {
                     var (sw, sh) = NativeInput.GetScreenSize();
-                    await writer.WriteLineAsync(JsonSerializer.Serialize(new { command = "SCREENSHOT_DATA", data = jpegB64, width = sw, height = sh }));
+                    lock (_sendGate) writer.WriteLine(JsonSerializer.Serialize(new { command = "SCREENSHOT_DATA", data = jpegB64, width = sw, height = sh }));
                 }
                 break;
             case "GET_MONITORS":
