@@ -43,12 +43,12 @@ class Program
         {
             // The default frame count is used when no valid positive number follows the flag.
             int testFrames = 150;
-            int argIdx;
+            int parsedFrames;
             // Takes the argument right after the flag. For example, "--hwencode-test 300" gives
             // 300 frames, while "--hwencode-test 0", "--hwencode-test abc" or the flag as the last
             // argument keeps 150.
-            if (int.TryParse(args.SkipWhile(a => !a.Equals("--hwencode-test", StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault(), out argIdx) && argIdx > 0)
-                testFrames = argIdx;
+            if (int.TryParse(args.SkipWhile(a => !a.Equals("--hwencode-test", StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault(), out parsedFrames) && parsedFrames > 0)
+                testFrames = parsedFrames;
             string outPath = Path.Combine(Path.GetTempPath(), "evsarix_hwencode_test.h264");
             Console.WriteLine($"[hwencode-test] capturing {testFrames} frames -> {outPath}");
             try
@@ -535,7 +535,7 @@ class Program
         const int InitRetryDelayMsDefault = 200;
         const int InitRetryDelayMsWinlogon = 1000;
         // Worked budget: a default sender makes 8 attempts with 7 sleeps of 200 ms, about 1.4 s. A
-        // Winlogon sender makes 18 attempts. The line-478 sleep is 300 ms after attempts 1–8 and
+        // Winlogon sender makes 18 attempts. The retry sleep is 300 ms after attempts 1–8 and
         // 1000 ms after 9–17, about 11.4 s in total.
         int initMaxAttempts = launchedOnWinlogonDesktop
             ? InitMaxAttemptsWinlogon : InitMaxAttemptsDefault;
@@ -698,7 +698,7 @@ class Program
             }
             else
             {
-                FileLog.Info($"[Capture] Sender-side GPU H.264 encode ENABLED ({screenWidth}x{screenHeight}@{30}) — encoder start {gpuInitSw.ElapsedMilliseconds}ms");
+                FileLog.Info($"[Capture] Sender-side GPU H.264 encode ENABLED ({screenWidth}x{screenHeight}@30) — encoder start {gpuInitSw.ElapsedMilliseconds}ms");
             }
         }
         else if (disableGpuEncode)

@@ -45,7 +45,7 @@ internal sealed class IpcRemoteInput : IDisposable
     private const byte BIN_KEY_UP = 0x0C;
     private const byte BIN_SET_CAPS = 0x0D;
 
-    // Provided by CaptureCommand for MONITORS_LIST / SELECT_MONITOR.
+    // Provided by the capture loop for MONITORS_LIST / SELECT_MONITOR.
     public static Func<(int current, List<DxgiScreenCapture.MonitorInfo> monitors)>? GetMonitors;
     /// <summary>
     /// Hooks filled in by the capture side; while one is null, the matching request falls back to
@@ -87,7 +87,7 @@ internal sealed class IpcRemoteInput : IDisposable
     /// </summary>
     public static event Action<bool>? PrivacyStateChanged;
 
-    // Static writer reference so CaptureCommand can send state notifications to server.
+    // Static writer reference so the capture side can send state notifications to server.
     private static StreamWriter? _serverWriter;
 
     /// <summary>
@@ -120,7 +120,7 @@ internal sealed class IpcRemoteInput : IDisposable
         catch (Exception ex) { FileLog.Info($"[IPC] SendStopSharing error: {ex.Message}"); }
     }
 
-    /// <summary>Called by CaptureCommand when monitor selection changes.</summary>
+    /// <summary>Called by the capture loop when monitor selection changes.</summary>
     public static void PushMonitorsList()
     {
         // Sends nothing unless both a monitor provider and a live writer exist.
@@ -381,7 +381,7 @@ internal sealed class IpcRemoteInput : IDisposable
                 // Only loopback is dialled, so the service must run on this same PC.
                 await tcp.ConnectAsync("127.0.0.1", IpcPort, timeoutCts.Token);
                 tcp.NoDelay = true;
-                FileLog.Info("[IPC] Connected to server IPC on port 45678");
+                FileLog.Info($"[IPC] Connected to server IPC on port {IpcPort}");
 
                 var stream = tcp.GetStream();
                 // UTF-8 without a byte order mark, and AutoFlush so each WriteLine is sent at once
@@ -575,7 +575,7 @@ internal sealed class IpcRemoteInput : IDisposable
                 // The modifier byte is always present on frames coming from ReadLoop, whose
                 // BIN_KEY_TAP frames are always 4 bytes.
                 byte tapFlags = frame.Length >= 4 ? frame[3] : (byte)0;
-                FileLog.Info($"[IPC] BIN_KEY_TAP");
+                FileLog.Info("[IPC] BIN_KEY_TAP");
                 // Example: flags 0x03 press Shift and Ctrl around the key; flags 0 send a plain
                 // tap.
                 if (tapFlags != 0)
@@ -819,15 +819,15 @@ internal sealed class IpcRemoteInput : IDisposable
             {
                 // Missing values are 0; a missing or non-positive bitrate drops the whole request,
                 // even if maxrate or bufsize are present.
-                long biDir   = root.TryGetProperty("bitrate",  out var bp) ? bp.GetInt64() : 0;
-                long biMax   = root.TryGetProperty("maxrate",  out var mp) ? mp.GetInt64() : 0;
-                long biBuf   = root.TryGetProperty("bufsize",  out var dp) ? dp.GetInt64() : 0;
-                if (biDir > 0)
+                long bitrate = root.TryGetProperty("bitrate",  out var bitrateEl) ? bitrateEl.GetInt64() : 0;
+                long maxrate = root.TryGetProperty("maxrate",  out var maxrateEl) ? maxrateEl.GetInt64() : 0;
+                long bufsize = root.TryGetProperty("bufsize",  out var bufsizeEl) ? bufsizeEl.GetInt64() : 0;
+                if (bitrate > 0)
                 {
                     // Cached so an encoder that starts later still sees the viewer's
                     // last requested configuration.
-                    LastEncoderConfig = (biDir, biMax, biBuf);
-                    EncoderConfigRequested?.Invoke(biDir, biMax, biBuf);
+                    LastEncoderConfig = (bitrate, maxrate, bufsize);
+                    EncoderConfigRequested?.Invoke(bitrate, maxrate, bufsize);
                 }
                 break;
             }
@@ -846,11 +846,11 @@ internal sealed class IpcRemoteInput : IDisposable
             {
                 // Missing or non-positive values are ignored, so the cached value keeps the last
                 // valid bitrate.
-                int biAudio = root.TryGetProperty("bitrate", out var ap) ? ap.GetInt32() : 0;
-                if (biAudio > 0)
+                int audioBitrate = root.TryGetProperty("bitrate", out var ap) ? ap.GetInt32() : 0;
+                if (audioBitrate > 0)
                 {
-                    LastAudioBitrate = biAudio;
-                    AudioBitrateRequested?.Invoke(biAudio);
+                    LastAudioBitrate = audioBitrate;
+                    AudioBitrateRequested?.Invoke(audioBitrate);
                 }
                 break;
             }
