@@ -206,7 +206,7 @@ internal sealed class CursorCompositor : IDisposable
         fixed (byte* src = bgra)
         {
             for (int y = 0; y < h; y++)
-                System.Buffer.MemoryCopy(src + y * rowBytes, dst + (long)y * (long)map.RowPitch, rowBytes, rowBytes);
+                System.Buffer.MemoryCopy(src + y * rowBytes, dst + (long)y * map.RowPitch, rowBytes, rowBytes);
         }
         _ctx.Unmap(_cursorTex!, 0);
         // The version is recorded only after a completed upload, so a failed map is retried on the

@@ -197,7 +197,7 @@ internal sealed class HwVideoEncoder : IDisposable
             var d3dFrames = (AVD3D11VAFramesContext*)frames->hwctx;
             // Render-target binding is needed because these surfaces are the video processor's
             // output views.
-            d3dFrames->BindFlags = (uint)(BindRenderTarget | BindShaderResource);
+            d3dFrames->BindFlags = (uint)(BindFlags.RenderTarget | BindFlags.ShaderResource);
             Check(ffmpeg.av_hwframe_ctx_init(_d3d11Frames), "D3D11 frames init");
             AVBufferRef* qsvFrames = null;
             Check(ffmpeg.av_hwframe_ctx_create_derived(&qsvFrames, AVPixelFormat.AV_PIX_FMT_QSV,
@@ -339,8 +339,8 @@ internal sealed class HwVideoEncoder : IDisposable
                 // per-frame size guards derived from the target bitrate.
                 _ctx->global_quality = 16;
                 ffmpeg.av_opt_set_int((*_ctx).priv_data, "mbbrc", 1, 0);
-                ffmpeg.av_opt_set_int((*_ctx).priv_data, "max_frame_size_i", (long)Math.Max(150000, (int)(bitrate * 0.6 / 8)), 0);
-                ffmpeg.av_opt_set_int((*_ctx).priv_data, "max_frame_size_p", (long)Math.Min(96000, Math.Max(12000, (int)(bitrate * 0.4 / 8))), 0);
+                ffmpeg.av_opt_set_int((*_ctx).priv_data, "max_frame_size_i", Math.Max(150000, (int)(bitrate * 0.6 / 8)), 0);
+                ffmpeg.av_opt_set_int((*_ctx).priv_data, "max_frame_size_p", Math.Min(96000, Math.Max(12000, (int)(bitrate * 0.4 / 8))), 0);
                 ffmpeg.av_opt_set_int((*_ctx).priv_data, "idr_interval", 0, 0);
                 ffmpeg.av_opt_set_int((*_ctx).priv_data, "adaptive_gop", 1, 0);
             }
@@ -498,7 +498,7 @@ internal sealed class HwVideoEncoder : IDisposable
             var dst = new ID3D11Texture2D((nint)(*frameD3d).data[0]);
             // For D3D11 frames, FFmpeg stores the texture in data[0] and the array slice index in
             // data[1]; the output view below targets that single slice.
-            var subresource = (uint)(int)(*frameD3d).data[1];
+            var subresource = (uint)(*frameD3d).data[1];
 
             // BGRA -> NV12 on the video processor.
             using (var srcView = _vdevice.CreateVideoProcessorInputView(srcTex, _vpEnum,
@@ -656,6 +656,4 @@ internal sealed class HwVideoEncoder : IDisposable
     }
     private const int MAP_READ = 1;       // AV_HWFRAME_MAP_READ
     private const int MAP_DIRECT = 8;     // AV_HWFRAME_MAP_DIRECT
-    private const int BindRenderTarget = 0x20; // D3D11_BIND_RENDER_TARGET
-    private const int BindShaderResource = 0x8; // D3D11_BIND_SHADER_RESOURCE
 }
